@@ -1884,3 +1884,15 @@ namespace NinjaTrader.NinjaScript.Indicators
 	}
 }
 }
+
+// ============================================================================
+//  inputs - outside any namespace, as the platform keeps an indicator's enums
+// ============================================================================
+public enum GaldalinHtfSameBar { Stop, Target, M1 }
+public enum GaldalinHtfEntry { ConfirmationClose, FirstTouch }
+public enum GaldalinHtfSessTz { NewYork, London, Utc, Platform }	// Platform: the platform's own clock
+public enum GaldalinHtfKeep { Newer, Larger, Both }
+public enum GaldalinHtfSdBroken { KeepAsBreaker, LeaveOnChart, Remove }
+public enum GaldalinHtfTextSize { Tiny, Small, Normal, Large, ExtraLarge }
+public enum GaldalinHtfTagFix { On, Off }
+public enum GaldalinHtfPanelPos { TopLeft, TopRight, BottomLeft, BottomRight }
