@@ -70,11 +70,11 @@ namespace NinjaTrader.NinjaScript.Indicators
 		public int BarsInProgress { get; internal set; }
 		public int[] CurrentBars { get; internal set; }
 		public int CurrentBar { get { return CurrentBars[BarsInProgress]; } }
-		public BarSeries<double>[] Opens { get; internal set; }
+		internal BarSeries<double>[] Opens;
 		public BarSeries<double>[] Highs { get; internal set; }
 		public BarSeries<double>[] Lows { get; internal set; }
 		public BarSeries<double>[] Closes { get; internal set; }
-		public BarSeries<DateTime>[] Times { get; internal set; }
+		internal BarSeries<DateTime>[] Times;
 		public BarSeries<double> Open { get { return Opens[BarsInProgress]; } }
 		public BarSeries<double> High { get { return Highs[BarsInProgress]; } }
 		public BarSeries<double> Low { get { return Lows[BarsInProgress]; } }
