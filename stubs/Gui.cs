@@ -28,8 +28,6 @@ namespace NinjaTrader.Gui.Tools
 {
 	public class SimpleFont
 	{
-		public SimpleFont(string family, double size) { Family = family; Size = size; }
-		public string Family { get; private set; }
-		public double Size { get; private set; }
+		public SimpleFont(string family, double size) { }
 	}
 }

@@ -34,15 +34,14 @@ namespace System.Windows.Media
 
 	public abstract class Brush
 	{
-		public bool IsFrozen { get; private set; }
-		public void Freeze() { IsFrozen = true; }
+		/// <summary>Nothing changes a brush here, so freezing it keeps it as it is.</summary>
+		public void Freeze() { }
 	}
 
 	public class SolidColorBrush : Brush
 	{
 		public SolidColorBrush(Color color) { Color = color; }
 		public Color Color { get; private set; }
-		public override string ToString() { return Color.ToString(); }
 	}
 
 	public static class Brushes
