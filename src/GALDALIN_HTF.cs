@@ -439,14 +439,13 @@ namespace NinjaTrader.NinjaScript.Indicators
 			// The signal bar itself is never stepped, because the entry is that bar's close.
 			if (g.Done || bar <= g.Bar) return false;
 			double rng = Math.Abs(g.Entry - g.Sl);
-			double dd = g.Dir == 1 ? 1 : -1;
 
 			// A pending exit fills at this bar's open before stop or target are tested, so an
 			// intrabar hit on the fill bar never overrides it.
 			if (g.PendExit != 0) {
 				g.Outcome = g.PendExit == 1 ? "TIME" : "EOD";
 				g.ExitPx = o;
-				g.R = rng > 0 ? dd * (o - g.Entry) / rng : 0;
+				g.R = rng > 0 ? (g.Dir == 1 ? o - g.Entry : g.Entry - o) / rng : 0;
 				g.Done = true; g.DoneBar = bar; return true;
 			}
 			// MFE and MAE are measured before exits are checked, so the bar that closes the trade
@@ -470,7 +469,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				double ep = hitTgt ? g.Tp : sl0;
 				g.Outcome = hitTgt ? "TP" : Math.Abs(sl0 - g.Entry) < Tick ? "BE" : "SL";
 				g.ExitPx = ep;
-				g.R = rng > 0 ? dd * (ep - g.Entry) / rng : 0;
+				g.R = rng > 0 ? (g.Dir == 1 ? ep - g.Entry : g.Entry - ep) / rng : 0;
 				g.Done = true; g.DoneBar = bar; return true;
 			}
 			// flat rules take precedence over the time exit

@@ -131,6 +131,9 @@ public class RuleTests
 		Assert.Equal(1, s.X.LiveStage.GetValueAt(456));
 		Assert.Contains("PFXH_BE_1  High  GALDALIN SL>BE HTF ES 1m  stop -> 5011.00", s.Chart.Alerts[1]);
 		Assert.Contains("GALDALIN HTF: LONG BE +0.0R after 2 bars  (entry 5011.00, MFE 0.93R)", s.Chart.Output);
+		s = Session.Of(Tape.Gap(false).Entry(false).Add(4989, 4989.5, 4982.5, 4983).Add(4983, 4990, 4982.5, 4989.5), x => { x.RunBE = true; x.LedgerHistorical = true; });
+		Assert.Contains("GALDALIN HTF: SHORT BE +0.0R after 2 bars  (entry 4989.00, MFE 0.93R)", s.Chart.Output);
+		Assert.Contains(",0.0000,BE,", s.Ledger()[1]);
 	}
 
 	[Fact]
