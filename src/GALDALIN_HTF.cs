@@ -100,7 +100,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 			  Ready = CurrentBars[series] >= Math.Max(200, p) - 1 };
 		}
 
-		/// <summary>No close beyond the far edge over the last barsAgo bars:
+		/// <summary>No close beyond farEdge, the entry level, over the last barsAgo bars:
 		/// the touch was the first reach of the level since the setup armed.</summary>
 		bool FreshGap(int barsAgo, int direction, double farEdge)
 		{
@@ -681,6 +681,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 						// still dropped below, so a rejected entry uses up its setup.
 						if (MaxRiskTicks > 0 && riskPts > MaxRiskTicks * TickSize) riskPts = 0;
 						if (MaxRiskAtr > 0 && riskPts > MaxRiskAtr * a) riskPts = 0;
+						if (RequireFreshGap && !FreshGap(CurrentBar - s.ArmBar, s.Dir, s.Mid)) riskPts = 0;
 						if (riskPts > 0 && MinRTicks > 0 && riskPts < MinRTicks * TickSize) { skipMinR++;
 							if (Rt) Print("GALDALIN: signal skipped - stop distance " + Px(riskPts) + " is under the " + MinRTicks + "-tick minimum (" + Px(MinRTicks * TickSize) + ")");
 							riskPts = 0; }

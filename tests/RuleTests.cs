@@ -77,7 +77,7 @@ public class RuleTests
 	}
 
 	[Fact]
-	public void A_stop_too_close_is_skipped_and_host_risk_caps_drop_the_entry()
+	public void A_stop_too_close_is_skipped_and_host_risk_caps_and_the_fresh_gap_rule_drop_the_entry()
 	{
 		Session s = Session.Of(Tape.Gap().Entry(), x => x.MinRTicks = 40, 1, Live);
 		Assert.Contains("GALDALIN: signal skipped - stop distance 7.00 is under the 40-tick minimum (10.00)", s.Chart.Output);
@@ -87,6 +87,11 @@ public class RuleTests
 			Assert.False(Signalled(s));
 			Assert.DoesNotContain("Skipped", s.Panel);
 		}
+		// a close below the 5010 level before the close back above it: the gap is no longer fresh
+		Tape stale = Armed().Add(5015, 5015.5, 5008, 5009).Add(5009, 5011.5, 5008.5, 5011);
+		Assert.True(Signalled(Session.Of(stale)));
+		Assert.False(Signalled(Session.Of(stale, x => x.RequireFreshGap = true)));
+		Assert.True(Signalled(Session.Of(Tape.Gap().Entry(), x => x.RequireFreshGap = true)));
 	}
 
 	[Fact]
