@@ -100,12 +100,12 @@ namespace NinjaTrader.NinjaScript.Indicators
 			  Ready = CurrentBars[series] >= Math.Max(200, p) - 1 };
 		}
 
-		/// <summary>No close beyond farEdge, the entry level, over the last barsAgo bars:
+		/// <summary>No close beyond the entry level over the last barsAgo bars:
 		/// the touch was the first reach of the level since the setup armed.</summary>
-		bool FreshGap(int barsAgo, int direction, double farEdge)
+		bool FreshGap(int barsAgo, int direction, double level)
 		{
 			for (int i = barsAgo - 1; i >= 0; i--)
-				if (direction == 1 ? Close[i] < farEdge : Close[i] > farEdge) return false;
+				if (direction == 1 ? Close[i] < level : Close[i] > level) return false;
 			return true;
 		}
 
@@ -334,10 +334,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 			return SessionStart < SessionEnd ? (h >= SessionStart && h < SessionEnd) : (h >= SessionStart || h < SessionEnd);
 		}
 
-		/// <summary>Which of stop and target a bar touching both hits first:
-		/// -1 stop, 1 target.</summary>
 		int dM1Uncertain;   // same-bar calls the M1 pass could not settle
 		/// <summary>
+		/// Which of stop and target a bar touching both hits first: -1 stop, 1 target.
 		/// Called only when one primary bar reaches both stop and target. The fixed Stop and Target
 		/// settings never look at data. The M1 setting falls back to the stop whenever the minute
 		/// bars cannot settle it, and approx carries the reason into the ledger's Approx column.
@@ -586,7 +585,6 @@ namespace NinjaTrader.NinjaScript.Indicators
 			// test because it would cover the whole day.
 			bool inFlatWindow = UseFlat && (eodCross
 				|| (flatMin != 0 && tNy >= tNy.Date.AddMinutes(flatMin)));
-			bool flatNow = inFlatWindow;
 			bool flatFire = UseFlat && eodCross;
 			previousFlatTime = tNy;
 			bool sessOk = InSession();
@@ -597,12 +595,12 @@ namespace NinjaTrader.NinjaScript.Indicators
 			if (pivLo) { prevSL = lastSL; lastSL = Low[SwingLen]; lastSLbar = CurrentBar - SwingLen; slBroken = false; }
 			int gateBias = Bias(S_GATE, emaGate, BiasGateEma);
 
-			double zT1 = UseClose ? Close[0] : High[0], zT2 = UseClose ? Close[0] : Low[0];
-			bool bosUpl = !double.IsNaN(lastSH) && zT1 > lastSH && !shBroken;
-			bool bosDnl = !double.IsNaN(lastSL) && zT2 < lastSL && !slBroken;
-			bool chochUp = bosUpl && !(trendDir > 0), chochDn = bosDnl && !(trendDir < 0);
-			bool bosUp = bosUpl && trendDir > 0, bosDn = bosDnl && trendDir < 0;
-			if (bosUpl) { shBroken = true; trendDir = 1;
+			double upBreakPx = UseClose ? Close[0] : High[0], dnBreakPx = UseClose ? Close[0] : Low[0];
+			bool rawUp = !double.IsNaN(lastSH) && upBreakPx > lastSH && !shBroken;
+			bool rawDn = !double.IsNaN(lastSL) && dnBreakPx < lastSL && !slBroken;
+			bool chochUp = rawUp && !(trendDir > 0), chochDn = rawDn && !(trendDir < 0);
+			bool bosUp = rawUp && trendDir > 0, bosDn = rawDn && trendDir < 0;
+			if (rawUp) { shBroken = true; trendDir = 1;
 				if (!double.IsNaN(lastSL) && lastSLbar != mintedLoBar) {
 					strongLo = lastSL; strongLoBar = lastSLbar; mintedLoBar = lastSLbar;
 					bool plus = !double.IsNaN(prevSL) && lastSL < prevSL;
@@ -610,7 +608,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 					while (arLo.Count > PrevStrongMax) arLo.RemoveAt(0);
 				}
 			}
-			if (bosDnl) { slBroken = true; trendDir = -1;
+			if (rawDn) { slBroken = true; trendDir = -1;
 				if (!double.IsNaN(lastSH) && lastSHbar != mintedHiBar) {
 					strongHi = lastSH; strongHiBar = lastSHbar; mintedHiBar = lastSHbar;
 					bool plus = !double.IsNaN(prevSH) && lastSH > prevSH;
@@ -655,7 +653,6 @@ namespace NinjaTrader.NinjaScript.Indicators
 			// ---- arm setups -> build the signal card on the entry bar (one per setup)
 			for (int i = setups.Count - 1; i >= 0; i--) {
 				Setup s = setups[i];
-				bool wasT = s.Touch;
 				bool drop = false;
 				// Tagging needs a bar after the arming bar, so the bar that created the setup can
 				// never tag it.
@@ -668,7 +665,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				if (!drop && CurrentBar - s.ArmBar > SetupExpiry) drop = true;
 				// First touch: any bar after the pivot that reaches the level;
 				// otherwise a close back through the level after it was tagged
-				bool hitEntry = wasT ? CurrentBar > s.ChochBar && (s.Dir == 1 ? Low[0] <= s.Mid : High[0] >= s.Mid)
+				bool hitEntry = s.Touch ? CurrentBar > s.ChochBar && (s.Dir == 1 ? Low[0] <= s.Mid : High[0] >= s.Mid)
 				                     : s.Tag && (s.Dir == 1 ? Close[0] > s.Mid : Close[0] < s.Mid);
 				if (!drop && sessOk && !inFlatWindow && hitEntry && CommonDataReady) {
 					// A gate bias of 0, meaning not ready, lets the entry through. Only an
@@ -689,13 +686,13 @@ namespace NinjaTrader.NinjaScript.Indicators
 							// The structure filter tests the path to the real target. Any level
 							// strictly between entry and target, as found by LevelBetween, skips
 							// the signal.
-							double t3 = Instrument.MasterInstrument.RoundToTickSize(
+							double target = Instrument.MasterInstrument.RoundToTickSize(
 								s.Dir == 1 ? entry + TpRunR * riskPts : entry - TpRunR * riskPts);
-							double hit = LevelBetween(s.Dir, entry, t3,
+							double hit = LevelBetween(s.Dir, entry, target,
 								SeriesPrevHigh(S_DAY), SeriesPrevLow(S_DAY),
 								SeriesPrevHigh(S_WEEK), SeriesPrevLow(S_WEEK));
 							if (!double.IsNaN(hit)) { skipStruct++;
-								if (Rt) Print("GALDALIN: signal skipped - a level at " + Px(hit) + " sits before the " + TpRunR.ToString("0.00") + "R target at " + Px(t3));
+								if (Rt) Print("GALDALIN: signal skipped - a level at " + Px(hit) + " sits before the " + TpRunR.ToString("0.00") + "R target at " + Px(target));
 								riskPts = 0; }
 						}
 						bool biasAgree = gateBias != 0 && gateBias == s.Dir;
@@ -707,7 +704,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 						string grade = qs >= 2 ? "A" : qs >= 1 ? "B" : "C";
 
 						if (riskPts > 0) {
-							double t3 = Instrument.MasterInstrument.RoundToTickSize(
+							double target = Instrument.MasterInstrument.RoundToTickSize(
 								s.Dir == 1 ? entry + TpRunR * riskPts : entry - TpRunR * riskPts);
 							anchor = Instrument.MasterInstrument.RoundToTickSize(anchor);
 							// MarkSignal builds its tag from sigSeq + 1, so it must run before
@@ -715,18 +712,18 @@ namespace NinjaTrader.NinjaScript.Indicators
 							// GALDALIN_A plus the signal's Seq, which KillSig removes.
 							if (!HostQuiet) MarkSignal(s.Dir == 1, grade, "HTF");
 
-							liveDir = s.Dir; liveEntry = entry; liveStop = anchor; liveT3 = t3; liveBar = CurrentBar; liveStage = 0; liveBos = s.Push;
+							liveDir = s.Dir; liveEntry = entry; liveStop = anchor; liveTarget = target; liveBar = CurrentBar; liveStage = 0; liveBos = s.Push;
 
-							var sg = new Sig { OriginRealtime = Rt, Dir = s.Dir, Bar = CurrentBar, Htf = s.Htf, Seq = ++sigSeq, Entry = entry, Sl = anchor, Tp = t3,
+							var sg = new Sig { OriginRealtime = Rt, Dir = s.Dir, Bar = CurrentBar, Htf = s.Htf, Seq = ++sigSeq, Entry = entry, Sl = anchor, Tp = target,
 							                   Tag = "GALDALIN_L" + sigSeq, Bos = s.Push, Time = Time[0], SpreadAtSignal = SpreadNow(),
 							                   GapAtr = a > 0 ? (s.Top - s.Bot) / a : double.NaN };
 							sigs.Add(sg);
 							// Published on the entry bar only; the next bar's reset clears it.
-							PublishSig(s.Dir, entry, anchor, t3, s.Push, sg.Seq);
+							PublishSig(s.Dir, entry, anchor, target, s.Push, sg.Seq);
 							if (ShowLevels) DrawSigLevels(sg, CurrentBar + LvlBars, LaneFor(sg, a));
 
 							string msg = "GALDALIN HTF-" + grade + " " + (s.Dir == 1 ? "BUY" : "SELL") + " " + Instrument.MasterInstrument.Name + " "
-							           + BarsPeriod.Value + "m  entry " + Px(entry) + "  SL " + Px(anchor) + "  TP " + Px(t3);
+							           + BarsPeriod.Value + "m  entry " + Px(entry) + "  SL " + Px(anchor) + "  TP " + Px(target);
 							Notify("PFXH_SIG_" + sigSeq, msg);
 							if (!HostQuiet) Print(Time[0].ToString("yyyy-MM-dd HH:mm") + "  " + msg);
 						}
@@ -748,7 +745,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 						g.Retired = true;
 						foreach (string suf in new[] { "E", "Et", "S", "St", "T", "Tt" }) Kill(g.Tag + suf);
 					}
-					if (StepSig(g, CurrentBar, Open[0], High[0], Low[0], Close[0], flatNow)) {
+					if (StepSig(g, CurrentBar, Open[0], High[0], Low[0], Close[0], inFlatWindow)) {
 						QueueLedger(g);
 						if (KeepLevels) DrawSigDone(g, g.Outcome, g.R);
 						else KillSig(g);
@@ -773,11 +770,11 @@ namespace NinjaTrader.NinjaScript.Indicators
 			// live fields go back to NaN and -1.
 			foreach (Sig g in sigs) if (!g.Done && g.Bar == liveBar) liveStage = g.Stage;
 			if (liveDir != 0 && !sigs.Any(x => !x.Done && x.Bar == liveBar)) {
-				liveDir = 0; liveEntry = liveStop = liveT3 = liveBos = double.NaN; liveBar = -1; liveStage = 0;
+				liveDir = 0; liveEntry = liveStop = liveTarget = liveBos = double.NaN; liveBar = -1; liveStage = 0;
 			}
 			liveStageS[0] = liveStage;
 
-			if (!HostQuiet) DrawContext(pivHi, pivLo, bosUpl, bosDnl, chochUp, chochDn, bosUp, bosDn,
+			if (!HostQuiet) DrawContext(pivHi, pivLo, rawUp, rawDn, chochUp, chochDn, bosUp, bosDn,
 				tOpen, openMin, SeriesPrevHigh(S_DAY), SeriesPrevLow(S_DAY), SeriesPrevHigh(S_WEEK), SeriesPrevLow(S_WEEK), a);
 			if (ShowPanel) DrawPanel(Bias(S_B1, emaB1, BiasEma), Bias(S_B2, emaB2, BiasEma), Bias(S_B3, emaB3, BiasEma), a);
 		}
@@ -789,7 +786,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 		{ for (int i = ar.Count - 1; i >= 0; i--) if (isLow ? Close[0] < ar[i].Px : Close[0] > ar[i].Px) ar.RemoveAt(i); }
 
 		void DrawContext(bool ph, bool pl, bool rawUp, bool rawDn, bool chochUp, bool chochDn, bool bosUp, bool bosDn,
-		                 DateTime tOpen, int openMin, double pdh, double pdl, double pwh, double pwl, double A)
+		                 DateTime tOpen, int openMin, double pdh, double pdl, double pwh, double pwl, double atrNow)
 		{
 			// session anchors (NY day/week)
 			int ymd = tOpen.Year * 1000 + tOpen.DayOfYear;
@@ -799,7 +796,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday) + tOpen.Year * 100;
 			if (wk != nyWeekPrev) { nyWeekPrev = wk; wkStartBar = CurrentBar; }
 
-			double tol = A * SweepEqTol;
+			double tol = atrNow * SweepEqTol;
 			if (pl) MergePool(lowPool, Low[SwingLen], CurrentBar - SwingLen, tol, true);
 			if (ph) MergePool(hiPool, High[SwingLen], CurrentBar - SwingLen, tol, false);
 			for (int i = lowPool.Count - 1; i >= 0; i--)
@@ -811,7 +808,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 			double rg = Math.Max(High[0] - Low[0], Tick);
 			double lWick = Math.Min(Open[0], Close[0]) - Low[0];
 			double uWick = High[0] - Math.Max(Open[0], Close[0]);
-			double pen = A * 0.05;
+			double pen = atrNow * 0.05;
 			// A pool of two or more touches is removed when a bar wicks past it by more than 0.05
 			// ATR and closes back inside. The wick on that side must be at least 30% of the bar's
 			// range.
@@ -823,7 +820,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 			if (!double.IsNaN(strongLo)) DrawStrong(true); else { Kill("GALDALIN_SLO"); Kill("GALDALIN_SLOt"); }
 			if (!double.IsNaN(strongHi)) DrawStrong(false); else { Kill("GALDALIN_SHI"); Kill("GALDALIN_SHIt"); }
 
-			double band = A * 3.0;
+			double band = atrNow * 3.0;
 			var liveTags = new HashSet<string>();
 			DrawPrev(arLo, true, band, liveTags); DrawPrev(arHi, false, band, liveTags);
 			foreach (string t in prevDrawn.Where(x => !liveTags.Contains(x)).ToList()) { Kill(t); Kill(t + "t"); prevDrawn.Remove(t); }
@@ -852,9 +849,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 				}
 			}
 
-			// UpdateSD
-			if (ShowSd && rawUp) FindSd(1, A * SdMinGapAtr);
-			if (ShowSd && rawDn) FindSd(-1, A * SdMinGapAtr);
+			// supply and demand zones: new, tested, broken
+			if (ShowSd && rawUp) FindSd(1, atrNow * SdMinGapAtr);
+			if (ShowSd && rawDn) FindSd(-1, atrNow * SdMinGapAtr);
 			for (int i = sd.Count - 1; i >= 0; i--) {
 				SdZone z = sd[i];
 				if (CurrentBar > z.Born && ZoneContact(z.Dir, z.Top, z.Bot, Low[0], High[0])) z.Tested = true;
@@ -871,7 +868,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 					sd.RemoveAt(i);
 				}
 			}
-			// RetireBreakers
+			// breakers age out
 			for (int i = breakers.Count - 1; i >= 0; i--) {
 				if (CurrentBar - breakers[i].BrBar > FlippedKeep) { KillZone(breakers[i].Tag); breakers.RemoveAt(i); continue; }
 				SdZone z = breakers[i];
@@ -879,7 +876,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				System.Windows.Media.Brush bc = z.Dir == 1 ? CBearZone : CBull;
 				DrawRect(z.Tag, z.ObBar, z.Top, CurrentBar + 3, z.Bot, Fade(bc, 55), bc, 10);
 			}
-			// RedrawSD (declutter cover-check uses the overlap fraction)
+			// redraw the zones; the declutter cover-check uses the overlap fraction
 			double thr = DeclutterPct / 100.0;
 			foreach (SdZone z in sd)
 				DrawSd(z, DeclutterPct > 0 && (breakers.Any(b => OvFrac(z.Top, z.Bot, b.Top, b.Bot) >= thr) || htfZones.Any(q => OvFrac(z.Top, z.Bot, q.Top, q.Bot) >= thr)));
@@ -914,15 +911,15 @@ namespace NinjaTrader.NinjaScript.Indicators
 		/// </summary>
 		void PruneStruct()
 		{
-			int latest = -1, b = -1;
+			int latestChoch = -1, newestBos = -1;
 			for (int i = structMarks.Count - 1; i >= 0; i--) {
-				if (structMarks[i].Choch) { latest = i; break; }
-				if (b < 0) b = i;	// firstBOS
+				if (structMarks[i].Choch) { latestChoch = i; break; }
+				if (newestBos < 0) newestBos = i;
 			}
 			int others = 0;
 			for (int i = structMarks.Count - 1; i >= 0; i--) {
 				StructMark m = structMarks[i];
-				if (i == latest || i == b) continue;
+				if (i == latestChoch || i == newestBos) continue;
 				if (++others > Math.Max(0, StructKeep)) { Kill(m.Tag); Kill(m.Tag + "t"); structMarks.RemoveAt(i); }
 			}
 		}
@@ -1048,9 +1045,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 		{
 			// one setup per zone and source
 			foreach (Setup s in setups) if (s.Htf == htf && s.Dir == dir && Math.Abs(s.Top - top) < Tick && Math.Abs(s.Bot - bot) < Tick) return;
-			string zoneTag = null;
 			setups.Add(new Setup { Dir = dir, Top = top, Bot = bot, Mid = mid, GapBar = gapBar, ArmBar = CurrentBar,
-				ChochBar = cBar, Tag = false, Anchor = anchor, Push = dir == 1 ? High[0] : Low[0], ZoneTag = zoneTag, Htf = htf, Touch = htfTouch });
+				ChochBar = cBar, Tag = false, Anchor = anchor, Push = dir == 1 ? High[0] : Low[0], ZoneTag = null, Htf = htf, Touch = htfTouch });
 			int engCap = Math.Max(1, MaxSetups);
 			int htfCap = Math.Max(1, MaxHtfSignals);
 			int cSlm = 0, cHtf = 0;
@@ -1099,7 +1095,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 		void MarkSignal(bool isLong, string grade, string src)
 		{
 			string tag = "GALDALIN_A" + (sigSeq + 1);
-			string txt = (grade == "" ? "" : grade) + (src != "" ? " " + src : "");
+			string txt = grade + (src != "" ? " " + src : "");
 			if (isLong) Draw.ArrowUp(this, tag, false, 0, Low[0] - TickOffset(2), CBull);
 			else Draw.ArrowDown(this, tag, false, 0, High[0] + TickOffset(2), CBear);
 			DrawTxt(tag + "t", txt, CurrentBar, isLong ? Low[0] - TickOffset(6) : High[0] + TickOffset(6), isLong ? CBull : CBear, fontSmall, System.Windows.TextAlignment.Center);
@@ -1179,7 +1175,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 		// ====================================================================
 		//  panel
 		// ====================================================================
-		void DrawPanel(int b1, int b2, int b3, double A)
+		void DrawPanel(int b1, int b2, int b3, double atrNow)
 		{
 			var sb = new System.Text.StringBuilder();
 			sb.AppendLine("GALDALIN HTF " + Version + "  " + Instrument.MasterInstrument.Name + " " + BarsPeriod.Value + "m");
@@ -1193,7 +1189,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 			double nearE = double.NaN;
 			foreach (Setup s in setups)
 				if (double.IsNaN(nearE) || Math.Abs(Close[0] - s.Mid) < Math.Abs(Close[0] - nearE)) { nearE = s.Mid; }
-			sb.AppendLine("Next entry " + (!double.IsNaN(nearE) ? Px(nearE) + " (" + (Math.Abs(Close[0] - nearE) / A).ToString("0.0#") + " ATR)" : "-"));
+			sb.AppendLine("Next entry " + (!double.IsNaN(nearE) ? Px(nearE) + " (" + (Math.Abs(Close[0] - nearE) / atrNow).ToString("0.0#") + " ATR)" : "-"));
 
 			bool any = false;
 			foreach (Sig g in sigs) {
@@ -1219,9 +1215,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 			// / 250) = 2.
 			if (RiskPct > 0 && AccountSize > 0 && !double.IsNaN(nearE)) {
 				// size from the live trade's risk, else from the minimum stop distance
-				double acct = AccountSize; double pv = Instrument.MasterInstrument.PointValue;
+				double pv = Instrument.MasterInstrument.PointValue;
 				double risk = liveDir != 0 && !double.IsNaN(liveEntry) && !double.IsNaN(liveStop) ? Math.Abs(liveEntry - liveStop) : MinRTicks * TickSize;
-				int lot = acct > 0 && pv > 0 && risk > 0 ? (int)Math.Floor(acct * RiskPct / 100.0 / (risk * pv)) : 0;
+				int lot = AccountSize > 0 && pv > 0 && risk > 0 ? (int)Math.Floor(AccountSize * RiskPct / 100.0 / (risk * pv)) : 0;
 				sb.AppendLine("Size " + lot + " (" + RiskPct + "% @ " + Px(risk) + ")");
 			}
 
@@ -1828,7 +1824,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 	readonly List<HtfCand> htfQueue = new List<HtfCand>();
 	readonly List<HtfZone> htfZones = new List<HtfZone>();
 	double weakPx = double.NaN;
-	double liveEntry = double.NaN, liveStop = double.NaN, liveT3 = double.NaN, liveBos = double.NaN;
+	double liveEntry = double.NaN, liveStop = double.NaN, liveTarget = double.NaN, liveBos = double.NaN;
 
 	// ====================================================================
 	//  inner types
