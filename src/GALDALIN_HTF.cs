@@ -146,7 +146,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				ShowPrevStrong = true; ShowWeak = true;
 				DeclutterPct = 75; HideOverlap = true;
 
-				ShowLevels = true; KeepLevels = true; LvlBars = ShelfMax; LvlStagger = 4;
+				ShowLevels = true; KeepLevels = true; LvlBars = 30; LvlStagger = 4;
 				SignalKeep = 8;
 				ShadeRisk = true; ShowOutcome = true;
 				TxtSize = GaldalinHtfTextSize.Normal;
@@ -960,7 +960,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 					var z = new SdZone { Top = High[oi], Bot = Low[oi], Dir = dir, ObBar = ob, Born = CurrentBar,
 					                     Tested = SdWasTested(ob, dir, High[oi], Low[oi]), Tag = "GALDALIN_SD" + (++sdSeq) };
 					sd.Add(z);
-					while (sd.Count > TradedKeep) { KillZone(sd[0].Tag); sd.RemoveAt(0); }
+					while (sd.Count > SdMax) { KillZone(sd[0].Tag); sd.RemoveAt(0); }
 					DrawSd(z, false);
 				}
 			}
@@ -969,7 +969,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 		{
 			System.Windows.Media.Brush c = z.Dir == 1 ? CBull : CBearZone;
 			if (hidden && HideOverlap) { KillZone(z.Tag); return; }
-			DrawRect(z.Tag, z.ObBar, z.Top, CurrentBar + 3, z.Bot, Fade(c, 45), c, hidden ? 0 : z.Tested ? 4 : PrevStrongMax);
+			DrawRect(z.Tag, z.ObBar, z.Top, CurrentBar + 3, z.Bot, Fade(c, 45), c, hidden ? 0 : z.Tested ? 4 : 12);
 			DrawTxt(z.Tag + "t", (z.Dir == 1 ? "Demand" : "Supply") + (z.Tested ? " · tested" : " · fresh"), CurrentBar + 3, (z.Top + z.Bot) / 2,
 			        Fade(c, 15), fontSmall, System.Windows.TextAlignment.Left);
 		}
