@@ -205,8 +205,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 				// Nine arrays means the primary plus the eight added series. A host that adds its
 				// own series changes this count.
 				if (BarsArray.Length != 9)
-					Print("GALDALIN HTF: ⚠ expected " + 9 + " data series, got " + BarsArray.Length + " - reads will point at the wrong timeframe. The host's AddDataSeries conditions no longer match the indicator's.");
-				else Print("GALDALIN HTF " + Version + ": " + 8 + " added series" + (NeedDayWeek?" day+week":"") + (NeedBias?" bias3":"") + (NeedGate?" gate":"") + (NeedM1?" M1":"") + " htf");
+					Print("GALDALIN HTF: ⚠ expected 9 data series, got " + BarsArray.Length + " - reads will point at the wrong timeframe. The host's AddDataSeries conditions no longer match the indicator's.");
+				else Print("GALDALIN HTF " + Version + ": 8 added series" + (NeedDayWeek?" day+week":"") + (NeedBias?" bias3":"") + (NeedGate?" gate":"") + (NeedM1?" M1":"") + " htf");
 				// Windows zone ids; FindSystemTimeZoneById throws if the id is missing, which
 				// stops loading.
 				nyTz = TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time");
